@@ -22,7 +22,7 @@ namespace EvneVia;
 /// "last seen" timestamp (so changing the system clock cannot revive an expired licence).</summary>
 static class Licence
 {
-    public const string Server = "https://licence-server.example";
+    public static readonly string Server = System.Configuration.ConfigurationManager.AppSettings["LicenceServer"] ?? "https://licence-server.example";
 
     static string FilePath => Path.Combine(Paths.Data, "licence.txt");
 

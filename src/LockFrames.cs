@@ -399,10 +399,8 @@ internal static class LockFrames
     {
         // Invariant formatting keeps dot decimals in the JavaScript object literal on any culture,
         // and the doubled braces produce literal braces.
-        var script = FormattableString.Invariant($"window.__lwStill({{" +
-                     $"gx:{st.Gx},gy:{st.Gy},open:{st.Open}" +
-                     $",angry:{st.Angry}" +
-                     $",t:{st.T}}})");
+        var script = FormattableString.Invariant(
+            $"window.__lwStill({{gx:{st.Gx},gy:{st.Gy},open:{st.Open},angry:{st.Angry},t:{st.T}}})");
         await core.ExecuteScriptAsync(script);
         await Task.Delay(70);
 

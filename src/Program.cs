@@ -91,7 +91,7 @@ namespace EvneVia {
             // User data is copied before the tray app starts, so the tray app finds the copied
             // files already in Paths.Data.
             Migration.MoveUserData();
-            Application.Run(new TrayApp(background: !args.Contains("--background", StringComparer.OrdinalIgnoreCase)));
+            Application.Run(new TrayApp(background: args.Contains("--background", StringComparer.OrdinalIgnoreCase)));
         }
     }
 

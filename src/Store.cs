@@ -45,6 +45,10 @@ internal sealed record StoreUpdate(string Version, string Url);
 internal static class Store
 {
     /// <summary>
+    /// The store's base address: the StoreServer setting in EvneVia.exe.config, else the store's own.
+    /// </summary>
+    private static readonly string Server = System.Configuration.ConfigurationManager.AppSettings["StoreServer"] ?? "https://store-server.example";
+    /// <summary>
     /// Ids become folder names and URL segments, so this pattern is checked before any path is
     /// built; for example "night-sky" matches, while "a" and "Night" do not.
     /// </summary>
@@ -114,7 +118,7 @@ internal static class Store
             File.WriteAllText(StampFile, DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString());
 
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-            using var res = await http.GetAsync("https://store-server.example/store/catalog");
+            using var res = await http.GetAsync(Server + "/store/catalog");
             if (!res.IsSuccessStatusCode) return;
             var raw = (await res.Content.ReadAsStringAsync()).Trim();
             // The 5 MiB limit is measured in UTF-8 bytes of the trimmed text.
@@ -330,11 +334,11 @@ internal static class Store
     }
 
     /// <summary>
-    /// The path is appended to a fixed https base, and a non-success status throws.
+    /// The path is appended to the store's base address, and a non-success status throws.
     /// </summary>
     private static async Task<byte[]> DownloadAsync(HttpClient http, string path)
     {
-        using var res = await http.GetAsync("https://store-server.example" + path);
+        using var res = await http.GetAsync(Server + path);
         res.EnsureSuccessStatusCode();
         // The declared length is checked first, but the header can be missing, so the actual byte
         // count is checked again below.
