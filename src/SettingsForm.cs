@@ -23,7 +23,7 @@ internal sealed class SettingsForm : Form
     readonly LinkLabel _update = new() { AutoSize = true, Visible = false };
     readonly Label _licence = new() { AutoSize = true };
     readonly TextBox _code = new() { Width = 220 };
-    readonly Label _status = new() { Dock = DockStyle.Bottom, Height = 28, TextAlign = ContentAlignment.MiddleRight };
+    readonly Label _status = new() { Dock = DockStyle.Bottom, Height = 28, TextAlign = ContentAlignment.MiddleCenter };
 
     public SettingsForm()
     {

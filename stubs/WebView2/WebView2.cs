@@ -3,7 +3,8 @@
  * browser engine and does not exist under Mono. It is not a renderer: it keeps the members that
  * EvneVia calls, maps a virtual host name onto a folder, completes a navigation (successfully
  * when the mapped folder holds the page), runs no script, and captures the control as it is
- * drawn: its background colour and the title of the page it was sent to.
+ * drawn: its background colour, the title of the page it was sent to and the last script it was
+ * asked to run.
  */
 using System;
 using System.Drawing;
@@ -57,8 +58,16 @@ namespace Microsoft.Web.WebView2.Core
         public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript) =>
             Task.FromResult(Guid.NewGuid().ToString());
 
+        /// <summary>The last script asked for, drawn by the control.</summary>
+        internal string LastScript { get; private set; } = "";
+
         /// <summary>Scripts do not run here; the result is JSON null, as for a script without a value.</summary>
-        public Task<string> ExecuteScriptAsync(string javaScript) => Task.FromResult("null");
+        public Task<string> ExecuteScriptAsync(string javaScript)
+        {
+            LastScript = javaScript;
+            _view.Invalidate();
+            return Task.FromResult("null");
+        }
 
         public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind) =>
             _hosts[hostName] = folderPath;
@@ -110,11 +119,15 @@ namespace Microsoft.Web.WebView2.WinForms
         protected override void OnPaint(PaintEventArgs e)
         {
             e.Graphics.Clear(DefaultBackgroundColor);
-            var title = CoreWebView2?.Title ?? "";
-            if (title.Length == 0) return;
+            if (CoreWebView2 is null || CoreWebView2.Title.Length == 0) return;
+            // In the upper half, where a lock screen's clock and overlay go.
+            var area = new Rectangle(0, 0, Width, Height * 6 / 10);
             using var font = new Font(FontFamily.GenericSansSerif, Math.Max(8, Height / 20f));
+            using var small = new Font(FontFamily.GenericSansSerif, Math.Max(6, Height / 60f));
             using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-            e.Graphics.DrawString(title, font, Brushes.Gray, ClientRectangle, format);
+            e.Graphics.DrawString(CoreWebView2.Title, font, Brushes.Gray, area, format);
+            area.Offset(0, font.Height);
+            e.Graphics.DrawString(CoreWebView2.LastScript, small, Brushes.Gray, area, format);
         }
     }
 }

@@ -361,7 +361,11 @@ static pthread_mutex_t display_lock = PTHREAD_MUTEX_INITIALIZER;
 
 /* dwTime is in the clock of Mono's Environment.TickCount, which on Linux is
  * CLOCK_MONOTONIC_COARSE in milliseconds, so (uint)Environment.TickCount - dwTime is the idle
- * time the X server reports. */
+ * time the X server reports. It changes only when that idle time starts again, as Windows' last
+ * input time does; the two clocks' rounding would otherwise move it by a few ms on every call. */
+static DWORD last_input;
+static unsigned long last_idle;
+
 BOOL GetLastInputInfo(LASTINPUTINFO *info)
 {
 	XScreenSaverInfo *ss;
@@ -382,7 +386,10 @@ BOOL GetLastInputInfo(LASTINPUTINFO *info)
 		if (XScreenSaverQueryInfo(display, DefaultRootWindow(display), ss)) {
 			clock_gettime(CLOCK_MONOTONIC_COARSE, &now);
 			uint64_t ms = (uint64_t)now.tv_sec * 1000 + now.tv_nsec / 1000000;
-			info->dwTime = (DWORD)(ms - ss->idle);
+			if (!last_input || ss->idle < last_idle)
+				last_input = (DWORD)(ms - ss->idle);
+			last_idle = ss->idle;
+			info->dwTime = last_input;
 			ok = 1;
 		}
 		XFree(ss);
