@@ -65,6 +65,7 @@ public class InstallerTests
         Assert.Null(Registry.LocalMachine.OpenSubKey(UninstallKey));
         Assert.False(Directory.Exists(installed));
         Assert.False(Directory.Exists(SecurePaths.Root));
+        Directory.Delete(work, true);
     }
 
     [Fact]
