@@ -485,11 +485,6 @@ BOOL GetUserObjectInformationW(void *handle, int index, WCHAR *buf, DWORD len, D
 	return 1;
 }
 
-BOOL GetUserObjectInformation(void *handle, int index, WCHAR *buf, DWORD len, DWORD *needed)
-{
-	return GetUserObjectInformationW(handle, index, buf, len, needed);
-}
-
 BOOL LockWorkStation(void)
 {
 	append_log("lockworkstation.log", "LockWorkStation");
@@ -589,18 +584,6 @@ BOOL WTSQuerySessionInformation(void *server, DWORD session, int info_class, voi
 	*buffer = p;
 	*bytes = 256;
 	return 1;
-}
-
-BOOL WTSQuerySessionInformationW(void *server, DWORD session, int info_class,
-	void **buffer, DWORD *bytes)
-{
-	return WTSQuerySessionInformation(server, session, info_class, buffer, bytes);
-}
-
-BOOL WTSQuerySessionInformationA(void *server, DWORD session, int info_class,
-	void **buffer, DWORD *bytes)
-{
-	return WTSQuerySessionInformation(server, session, info_class, buffer, bytes);
 }
 
 void WTSFreeMemory(void *memory)
@@ -891,12 +874,4 @@ done:
 	free(full);
 	errno = rc > 0 ? rc : rc < 0 ? EINVAL : 0; /* what Marshal.GetLastWin32Error reports */
 	return rc == 0;
-}
-
-BOOL CreateProcessAsUser(void *token, const WCHAR *app, WCHAR *cmdline, void *pattrs,
-	void *tattrs, BOOL inherit, DWORD flags, void *env, const WCHAR *cwd, STARTUPINFOW *si,
-	PROCESS_INFORMATION *pi)
-{
-	return CreateProcessAsUserW(token, app, cmdline, pattrs, tattrs, inherit, flags, env, cwd,
-		si, pi);
 }
