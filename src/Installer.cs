@@ -79,8 +79,7 @@ static class Installer
             SecurePaths.LogLine($"install {Program.Version} from {args[0]}");
             AskRunningCopyToQuit();
             RunHidden("sc.exe", "stop " + SecurePaths.ServiceName);
-            // Removing the predecessor is best effort and never stops the install. Under Mono its
-            // service listing throws NotImplementedException.
+            // Removing the predecessor is best effort and never stops the install.
             try { Migration.RemoveOldInstall(SecurePaths.LogLine); }
             catch (Exception e) { SecurePaths.LogLine("install: removing LiveWall failed: " + e.Message); }
 

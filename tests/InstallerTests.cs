@@ -69,6 +69,39 @@ public class InstallerTests
     }
 
     [Fact]
+    public void RemoveOldInstall_DeletesLiveWall_KeepsItsOptions_AndThenFindsNothing()
+    {
+        Support.Clear();
+        const string oldUninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\LiveWall";
+        var oldData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "LiveWall");
+        Directory.CreateDirectory(Path.Combine(oldData, "shared"));
+        File.WriteAllText(Path.Combine(oldData, "shared", "options.json"), "{\"SkipClock\":false}");
+        File.WriteAllText(Path.Combine(oldData, "audit-enabled-by-livewall.txt"), "Success");
+        Registry.LocalMachine.CreateSubKey(oldUninstallKey)!.Dispose();
+        File.AppendAllText(Path.Combine(Support.StandIns, "sc-services.txt"), "LiveWallLockEye\tauto\tRUNNING\tLiveWall.exe --service\n");
+        // Under Mono Program Files is "", so the old program folder is LiveWall in the working folder.
+        var cwd = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "evnevia-migrate-" + Guid.NewGuid().ToString("N"))).FullName;
+        var oldProgram = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "LiveWall"));
+        Directory.CreateDirectory(oldProgram);
+        var log = new List<string>();
+        try { Migration.RemoveOldInstall(log.Add); }
+        finally { Environment.CurrentDirectory = cwd; }
+
+        Assert.Equal(new[] { "migrate: removing LiveWall", "migrate: LiveWall removed" }, log);
+        Assert.Contains("sc.exe stop LiveWallLockEye -> 0", File.ReadAllText(Path.Combine(Support.StandIns, "sc.log")));
+        Assert.DoesNotContain("LiveWallLockEye", Services);
+        Assert.False(Directory.Exists(oldData));
+        Assert.False(Directory.Exists(oldProgram));
+        Assert.Null(Registry.LocalMachine.OpenSubKey(oldUninstallKey));
+        Assert.Equal("{\"SkipClock\":false}", File.ReadAllText(SecureOptions.FilePath));
+        Assert.Equal("Success", File.ReadAllText(SecurePaths.AuditMarker));
+
+        Migration.RemoveOldInstall(log.Add);
+        Assert.Equal(2, log.Count);
+    }
+
+    [Fact]
     public void UninstallElevated_LeavesWhatTheServiceDidNotChange()
     {
         Support.Clear();
