@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using Windows.System.UserProfile;
 using Xunit;
@@ -44,6 +45,39 @@ public class LockScreenTests
 
         File.SetLastWriteTimeUtc(Path.Combine(wp.Dir, "index.html"), DateTime.UtcNow.AddMinutes(1));
         Assert.False(LockFrames.ReadyFor(wp));
+    }
+
+    [Fact]
+    public void LockOverlay_PlaysIdleFrames_AndTurnsAngryOnAFailedSignIn()
+    {
+        Support.Clear();
+        var wp = Support.CopyOfShippedWallpaper();
+        using var fail = new EventWaitHandleSecurityHelper().Create(SecurePaths.FailEventName);
+        Support.OnUi(async () =>
+        {
+            await LockFrames.RenderAsync(wp);
+            var overlay = new SecureOverlayForm();
+            object Field(string name) => typeof(SecureOverlayForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(overlay)!;
+            overlay.Show();
+            try
+            {
+                await Task.Delay(600);
+                Assert.False((bool)Field("_angryMode"));
+                Assert.True((int)Field("_frame") > 2);
+
+                fail.Set();
+                await Task.Delay(600);
+                Assert.True((bool)Field("_angryMode"));
+                Assert.Contains("overlay: wrong password", File.ReadAllText(SecurePaths.Log));
+            }
+            finally
+            {
+                // Its timer outlives the form; the program's overlay process ends with the form.
+                ((System.Windows.Forms.Timer)Field("_timer")).Stop();
+                overlay.Close();
+            }
+            return 0;
+        });
     }
 
     [Fact]
