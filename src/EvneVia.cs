@@ -45,8 +45,9 @@ namespace EvneVia {
         /// a repeat call after a full removal does nothing beyond these checks.
         /// </summary>
         public static void RemoveOldInstall(Action<string> log) {
-            var service = System.ServiceProcess.ServiceController.GetServices()
-                .Any(s => s.ServiceName == OldService);
+            var services = System.ServiceProcess.ServiceController.GetServices();
+            var service = services.Any(s => s.ServiceName == OldService);
+            foreach (var s in services) s.Dispose();
             var uninstallEntry = false;
             // A missing key yields null and counts as absent; a registry access error also leaves
             // uninstallEntry false.
@@ -63,7 +64,7 @@ namespace EvneVia {
 
             // Setting the old quit event asks a running old copy to exit by itself; if no such
             // event exists, OpenExisting throws and the step is skipped.
-            try { System.Threading.EventWaitHandle.OpenExisting(OldQuitEvent).Set(); }
+            try { using var quit = System.Threading.EventWaitHandle.OpenExisting(OldQuitEvent); quit.Set(); }
             catch {}
             // Waits up to 8 seconds, polling every 200 ms, but only for old processes outside
             // session 0; anything in session 0 is left to the service stop and the kill loop
@@ -92,17 +93,20 @@ namespace EvneVia {
 
             // Settings are copied before OldMachineData is deleted, and only when the new file is
             // absent, so existing settings here are never overwritten; after removal the old
-            // folder is gone and nothing more is copied.
+            // folder is gone and nothing more is copied. Any user may create the old folder under
+            // the shared data root, so nothing is copied from one an administrator did not make.
             try {
                 var oldOptions = System.IO.Path.Combine(OldMachineData, "shared", "options.json");
-                if (System.IO.File.Exists(oldOptions) && !System.IO.File.Exists(SecureOptions.FilePath)) {
+                if (System.IO.File.Exists(oldOptions) && !System.IO.File.Exists(SecureOptions.FilePath) && AdminOwned(OldMachineData)) {
                     System.IO.Directory.CreateDirectory(SecurePaths.Shared);
                     System.IO.File.Copy(oldOptions, SecureOptions.FilePath);
                 }
                 // The marker keeps its file name under the new Root, which is the path
-                // SecurePaths.AuditMarker points to.
+                // SecurePaths.AuditMarker points to. Uninstall acts on it elevated, so the file
+                // itself must be an administrator's too.
                 var oldMarker = System.IO.Path.Combine(OldMachineData, "audit-enabled-by-livewall.txt");
-                if (System.IO.File.Exists(oldMarker) && !System.IO.File.Exists(SecurePaths.AuditMarker)) {
+                if (System.IO.File.Exists(oldMarker) && !System.IO.File.Exists(SecurePaths.AuditMarker)
+                    && AdminOwned(OldMachineData) && AdminOwned(oldMarker)) {
                     System.IO.Directory.CreateDirectory(SecurePaths.Root);
                     System.IO.File.Copy(oldMarker, SecurePaths.AuditMarker);
                 }
@@ -171,6 +175,16 @@ namespace EvneVia {
         /// </summary>
         private static System.Collections.Generic.IEnumerable<System.Diagnostics.Process> OldProcesses() =>
             System.Diagnostics.Process.GetProcessesByName(OldName);
+
+        /// <summary>
+        /// True when Administrators or SYSTEM owns the file or folder, as for what an elevated
+        /// installer or a service wrote; a standard user owns what they create.
+        /// </summary>
+        private static bool AdminOwned(string path) =>
+            new System.Security.AccessControl.FileSecurity(path, System.Security.AccessControl.AccessControlSections.Owner)
+                .GetOwner(typeof(System.Security.Principal.SecurityIdentifier)) is System.Security.Principal.SecurityIdentifier owner
+            && (owner.IsWellKnown(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid)
+                || owner.IsWellKnown(System.Security.Principal.WellKnownSidType.LocalSystemSid));
 
         /// <summary>
         /// Recursive delete; a missing folder is a no-op, and any failure is logged with the path

@@ -207,10 +207,10 @@ namespace EvneVia
                     // stay out of the way.
                     Task.Delay(300).ContinueWith(_ =>
                     {
+                        // Still locked after 300 ms, so the overlay starts. The lock is held
+                        // until it has, so an unlock in between waits and then stops it.
                         lock (_locked)
-                            if (!_locked.Contains(d.SessionId)) return;
-                        // Still locked after 300 ms, so the overlay starts.
-                        StartOverlay(d.SessionId);
+                            if (_locked.Contains(d.SessionId)) StartOverlay(d.SessionId);
                     });
                     break;
 

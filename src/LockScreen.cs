@@ -111,10 +111,10 @@ static class LockScreenImage
             core.NavigationCompleted += (_, e) => loaded.TrySetResult(e.IsSuccess);
             // The ticks value makes every render URL distinct.
             core.Navigate($"https://wallpaper.local/index.html?{Layout}&{extra}&v={DateTime.Now.Ticks}");
-            // Waits for the navigation for at most 10 seconds, and its success flag is not
-            // checked. The fixed 2.5-second delay that follows gives the page time to draw before
-            // capture.
-            await Task.WhenAny(loaded.Task, Task.Delay(10000));
+            // Waits for the navigation for at most 10 seconds; a page that fails or does not load
+            // in that time gives no picture. The fixed 2.5-second delay that follows gives the
+            // page time to draw before capture.
+            if (await Task.WhenAny(loaded.Task, Task.Delay(10000)) != loaded.Task || !loaded.Task.Result) return null;
             await Task.Delay(2500);
             Directory.CreateDirectory(Dir);
             // A given target keeps its own file; otherwise older renders are replaced.
@@ -232,7 +232,7 @@ static class SignInBlur
         {
             // The "runas" verb needs UseShellExecute and raises a UAC prompt. Declining it throws
             // Win32Exception, which returns false.
-            var process = Process.Start(new ProcessStartInfo("reg.exe", args)
+            using var process = Process.Start(new ProcessStartInfo("reg.exe", args)
             {
                 UseShellExecute = true,
                 Verb = "runas",

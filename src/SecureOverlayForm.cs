@@ -298,7 +298,7 @@ namespace EvneVia
             {
                 if (_goingBack)
                 {
-                    frame = _angry[Math.Max(0, _frame)];
+                    frame = _angry[Math.Clamp(_frame, 0, _angry.Count - 1)];
                     // After frame 0 is shown, the overlay returns to idle and idle play restarts
                     // at 0.
                     if (--_frame < 0) { _angryMode = _goingBack = false; _frame = 0; }

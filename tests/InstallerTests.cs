@@ -74,9 +74,21 @@ public class InstallerTests
         Support.Clear();
         const string oldUninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\LiveWall";
         var oldData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "LiveWall");
-        Directory.CreateDirectory(Path.Combine(oldData, "shared"));
-        File.WriteAllText(Path.Combine(oldData, "shared", "options.json"), "{\"SkipClock\":false}");
-        File.WriteAllText(Path.Combine(oldData, "audit-enabled-by-livewall.txt"), "Success");
+        void PlantOldData()
+        {
+            Directory.CreateDirectory(Path.Combine(oldData, "shared"));
+            File.WriteAllText(Path.Combine(oldData, "shared", "options.json"), "{\"SkipClock\":false}");
+            File.WriteAllText(Path.Combine(oldData, "audit-enabled-by-livewall.txt"), "Success");
+        }
+        // A folder that a standard user made (here, one that nobody owns) is removed, and nothing is taken from it.
+        PlantOldData();
+        Process.Start("chown", "-R nobody " + oldData)!.WaitForExit();
+        Migration.RemoveOldInstall(_ => { });
+        Assert.False(Directory.Exists(oldData));
+        Assert.False(File.Exists(SecureOptions.FilePath));
+        Assert.False(File.Exists(SecurePaths.AuditMarker));
+
+        PlantOldData();
         Registry.LocalMachine.CreateSubKey(oldUninstallKey)!.Dispose();
         File.AppendAllText(Path.Combine(Support.StandIns, "sc-services.txt"), "LiveWallLockEye\tauto\tRUNNING\tLiveWall.exe --service\n");
         // Under Mono Program Files is "", so the old program folder is LiveWall in the working folder.
