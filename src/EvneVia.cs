@@ -332,9 +332,8 @@ namespace EvneVia {
         public static bool SomeoneNeedsDisplay() {
             try {
                 const int SystemExecutionState = 16;
-                const uint EsDisplayRequired = 0x2;
                 return CallNtPowerInformation(SystemExecutionState, IntPtr.Zero, 0, out var f, 4) == 0
-                    && (f & EsDisplayRequired) != 0;
+                    && (f & ES_DISPLAY_REQUIRED) != 0;
             } catch { return false; }
         }
         /// <summary>

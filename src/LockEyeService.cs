@@ -63,7 +63,7 @@ namespace EvneVia
 
         public LockEyeService()
         {
-            ServiceName = "EvneViaLockEye";
+            ServiceName = SecurePaths.ServiceName;
             CanHandleSessionChangeEvent = true;
             CanStop = true;
         }
@@ -104,7 +104,7 @@ namespace EvneVia
                 // Policy can turn off logon failure auditing. Turn it on, and
                 // record the earlier state once.
                 string? before = SecurePaths.AuditState();
-                RunQuiet("auditpol.exe", "/set /subcategory:{0CCE9215-69AE-11D9-BED3-505054503030} /failure:enable");
+                RunQuiet("auditpol.exe", $"/set /subcategory:{SecurePaths.LogonAuditGuid} /failure:enable");
                 string? after = SecurePaths.AuditState();
                 // The marker is written only when the state actually changed and no marker exists,
                 // so the first recorded earlier state survives restarts. A null read on either
@@ -117,7 +117,7 @@ namespace EvneVia
                 }
 
                 // Created before the watcher so the handler always has an event to set.
-                _failSignal = new EventWaitHandleSecurityHelper().Create("Global\\EvneViaLockEyeFail");
+                _failSignal = new EventWaitHandleSecurityHelper().Create(SecurePaths.FailEventName);
 
                 // 4625 only: failed logons.
                 string xpath = "*[System[(EventID=4625)]]";

@@ -128,7 +128,7 @@ namespace EvneVia {
         /// </summary>
         public static string? AuditState() {
             try {
-                using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("auditpol.exe", "/get /subcategory:{0CCE9215-69AE-11D9-BED3-505054503030} /r") {
+                using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("auditpol.exe", $"/get /subcategory:{LogonAuditGuid} /r") {
                     CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true,
                 })!;
                 var output = p.StandardOutput.ReadToEnd();

@@ -118,7 +118,7 @@ namespace EvneVia
             _lastInput = LastInputTick();
             try
             {
-                _failSignal = EventWaitHandle.OpenExisting("Global\\EvneViaLockEyeFail");
+                _failSignal = EventWaitHandle.OpenExisting(SecurePaths.FailEventName);
                 // Reset drops a signal left over from a failure before this overlay started. Any
                 // failure to open the event is ignored.
                 _failSignal.Reset();
@@ -233,7 +233,7 @@ namespace EvneVia
                 // WS_EX_LAYERED, WS_EX_TOOLWINDOW, WS_EX_TRANSPARENT, WS_EX_TOPMOST and
                 // WS_EX_NOACTIVATE give per-pixel alpha, no taskbar button, mouse pass-through,
                 // topmost placement and no activation.
-                cp.ExStyle |= 0x00080000 | 0x00000080 | 0x00000020 | 0x00000008 | 0x08000000;
+                cp.ExStyle |= Native.WS_EX_LAYERED | Native.WS_EX_TOOLWINDOW | 0x00000020 | 0x00000008 | Native.WS_EX_NOACTIVATE;
                 return cp;
             }
         }
@@ -338,7 +338,7 @@ namespace EvneVia
 
             // Keep on top.
             if (_frame % 6 == 0)
-                SetWindowPos(Handle, new IntPtr(-1), 0, 0, 0, 0, 0x0002 | 0x0001 | 0x0010);
+                SetWindowPos(Handle, new IntPtr(-1), 0, 0, 0, 0, 0x0002 | 0x0001 | Native.SWP_NOACTIVATE);
         }
 
         // One bad frame must not throw on every timer tick. It is dropped instead.
