@@ -31,10 +31,9 @@ namespace EvneVia
         /// </summary>
         public EventWaitHandle Create(string name)
         {
-            const EventWaitHandleRights all = EventWaitHandleRights.FullControl;
             var security = new EventWaitHandleSecurity();
             security.AddAccessRule(new EventWaitHandleAccessRule(
-                new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), all, AccessControlType.Allow));
+                new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), EventWaitHandleRights.FullControl, AccessControlType.Allow));
             return EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, name,
                 out _, security);
         }

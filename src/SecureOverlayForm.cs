@@ -192,7 +192,6 @@ namespace EvneVia
                 .Where(f => { try { long n = new FileInfo(f).Length; return n > 0 && n <= MaxFrameBytes; } catch { return false; } })
                 .Select(f => { try { return File.ReadAllBytes(f); } catch { return null!; } })
                 .Where(b => b is { Length: > 24 } && b[0] == 0x89 && b[1] == 'P' && b[2] == 'N' && b[3] == 'G' && PngSizeOk(b))
-                .Select(b => b!)
                 .ToList();
         }
 
