@@ -162,7 +162,7 @@ namespace EvneVia
                 bool wasMarked = File.Exists(SecurePaths.NoLockScreenMarker);
                 if (skip)
                 {
-                    if (key.GetValue("NoLockScreen") is not int true_val || true_val == 0)
+                    if (key.GetValue("NoLockScreen") is not int value || value == 0)
                     {
                         // The marker is written before the value, so a failure between the two
                         // still leaves a marker. A later clear then deletes a missing value, which

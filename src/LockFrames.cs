@@ -66,15 +66,15 @@ internal static class LockFrames
             return;
         }
 
-        OverlayLayout L = OverlayLayout.Default;
+        OverlayLayout layout = OverlayLayout.Default;
         var disp = Displays.PrimaryBounds;
         // The crop is the layout's fractional box scaled to the primary display and truncated to
         // whole pixels; for example, a 1920-pixel-wide display with Left 0.3 starts the crop at x
         // 576.
-        Rectangle crop = new((int)(disp.Width * L.Left), (int)(disp.Height * L.Top),
-            (int)(disp.Width * L.Width), (int)(disp.Height * L.Height));
+        Rectangle crop = new((int)(disp.Width * layout.Left), (int)(disp.Height * layout.Top),
+            (int)(disp.Width * layout.Width), (int)(disp.Height * layout.Height));
         // Passed to the page in the URL as cy, with up to three decimals.
-        double cy = L.CenterY;
+        double cy = layout.CenterY;
 
         // The hidden form takes the primary display's size, the same size the crop rectangle was
         // computed from; AutoScaleMode None keeps that size from being rescaled.
@@ -169,15 +169,15 @@ internal static class LockFrames
             // Each sequence numbers its files from 000 with three digits, for example idle-000.png
             // to idle-083.png for 84 states.
             int i = 0;
-            foreach (var st in IdleStates(L))
+            foreach (var st in IdleStates(layout))
                 await CaptureAsync(core, st, crop, Path.Combine(tmp, $"idle-{i++:000}.png"));
             i = 0;
-            foreach (var st in AngryStates(L))
+            foreach (var st in AngryStates(layout))
                 await CaptureAsync(core, st, crop, Path.Combine(tmp, $"angry-{i++:000}.png"));
 
             // Written after every frame, so a folder that carries a stamp always has its complete
             // frame set.
-            File.WriteAllText(Path.Combine(tmp, "layout.json"), JsonSerializer.Serialize(L));
+            File.WriteAllText(Path.Combine(tmp, "layout.json"), JsonSerializer.Serialize(layout));
             File.WriteAllText(Path.Combine(tmp, "for.txt"), Stamp(wp));
 
             // The frames are replaced as one folder so the lock screen never
@@ -198,10 +198,10 @@ internal static class LockFrames
     /// </summary>
     static async Task RenderSceneAsync(WallpaperInfo wp)
     {
-        OverlayLayout L = SceneLayout;
+        OverlayLayout layout = SceneLayout;
         var disp = Displays.PrimaryBounds;
         // For example, with Height 0.42 a 1080-pixel-high display gives a band 453 pixels high.
-        Rectangle crop = new(0, 0, disp.Width, (int)(disp.Height * L.Height));
+        Rectangle crop = new(0, 0, disp.Width, (int)(disp.Height * layout.Height));
         using var form = new Form
         {
             FormBorderStyle = FormBorderStyle.None,
@@ -282,7 +282,7 @@ internal static class LockFrames
             // under their own index. Captures hold to hold+blend-1 are mixed with from[i-hold] and
             // saved under i-hold, which fills indexes 0 to blend-1. The last saved frame is then
             // followed, on loop, by a capture taken one frame period later.
-            int hold = L.IdleFrames;
+            int hold = layout.IdleFrames;
             int blend = SceneFadeFrames;
             var from = new Bitmap[blend];
             try
@@ -291,7 +291,7 @@ internal static class LockFrames
                 {
                     // Each capture is one frame period later in scene time; for example, at 60 fps
                     // capture 30 is taken at t 12.5.
-                    Bitmap raw = await CaptureSceneAsync(core, 12 + i / (double)L.Fps, crop);
+                    Bitmap raw = await CaptureSceneAsync(core, 12 + i / (double)layout.Fps, crop);
                     // from owns these bitmaps until the finally below disposes them.
                     if (i < blend) from[i] = raw;
                     else if (i < hold)
@@ -319,7 +319,7 @@ internal static class LockFrames
                 foreach (var frame in from) frame?.Dispose();
             }
 
-            File.WriteAllText(Path.Combine(tmp, "layout.json"), JsonSerializer.Serialize(L));
+            File.WriteAllText(Path.Combine(tmp, "layout.json"), JsonSerializer.Serialize(layout));
             File.WriteAllText(Path.Combine(tmp, "for.txt"), Stamp(wp));
             if (Directory.Exists(SecurePaths.Frames)) Directory.Delete(SecurePaths.Frames, true);
             Directory.Move(tmp, SecurePaths.Frames);
@@ -470,13 +470,13 @@ internal static class LockFrames
     /// Idle gaze path: keyframe times in seconds (kt) are paired with horizontal gaze values (kx)
     /// and eased within each segment, going 0, -0.35, hold, +0.35, hold, back to 0 by 7 seconds.
     /// </summary>
-    static IEnumerable<State> IdleStates(OverlayLayout L)
+    static IEnumerable<State> IdleStates(OverlayLayout layout)
     {
         double[] kt = { 0, 1.2, 2.0, 2.8, 4.0, 4.8, 5.8, 7.0 };
         double[] kx = { 0, 0, -0.35, -0.35, 0.35, 0.35, 0, 0 };
-        for (int i = 0; i < L.IdleFrames; i++)
+        for (int i = 0; i < layout.IdleFrames; i++)
         {
-            double t = i / (double)L.Fps;
+            double t = i / (double)layout.Fps;
             double gx = 0;
             // For t 1.6 the segment is 1.2 to 2.0 at fraction 0.5, which smoothstep keeps at 0.5,
             // so gx is -0.175; times past 7 seconds match no segment and keep gx 0.
@@ -496,11 +496,11 @@ internal static class LockFrames
     /// because Smooth clamps, then eases to 0.8 by 0.55 s. The gaze gets a small sine and cosine
     /// jitter around (0, 0.03), and page time starts at 10 s.
     /// </summary>
-    static IEnumerable<State> AngryStates(OverlayLayout L)
+    static IEnumerable<State> AngryStates(OverlayLayout layout)
     {
-        for (int i = 0; i < L.AngryFrames; i++)
+        for (int i = 0; i < layout.AngryFrames; i++)
         {
-            double t = i / (double)L.Fps;
+            double t = i / (double)layout.Fps;
             double eye = Smooth(0, 1, t / 0.3);
             double open = t < 0.25 ? Smooth(1, 1.12, t / 0.12) : Smooth(1.12, 0.8, (t - 0.25) / 0.3);
             yield return new State(
